@@ -93,7 +93,11 @@ public sealed class Game
     {
         switch (a[0])
         {
-            case "enemy": AddEnemy(a[1], a.Length > 2 ? Int(a[2]) : 1); break;
+            case "enemy":
+                // A name may have spaces: a number at the end is the difficulty.
+                bool level = a.Length > 2 && int.TryParse(a[a.Length - 1], out _);
+                AddEnemy(string.Join(" ", a, 1, a.Length - (level ? 2 : 1)), level ? Int(a[a.Length - 1]) : 1);
+                break;
             case "near": Enemy(a[1]).playerVeryClose = true; break;
             case "kill":
                 var health = Enemy(a[1]).Enemy.Health;

@@ -10,13 +10,8 @@ public class LoadTests : TestBase
     [Fact]
     public void LoadBindsEverySettingAndReadsSavedValuesBack()
     {
-        Directory.CreateDirectory(Paths.ConfigPath);
-        File.WriteAllText(ConfigFile, "[Display]\nLanguage = en\nScale = 9\nPosition = Middle\n");
-        var console = new StringWriter();
-        var old = System.Console.Out;
-        System.Console.SetOut(console);
-        try { Start(); }
-        finally { System.Console.SetOut(old); }
+        Saved("[Display]\nLanguage = en\nScale = 9\nPosition = Middle\n");
+        Start();
 
         var text = File.ReadAllText(ConfigFile);
         foreach (var section in new[] { "General", "Display", "Header", "Mobs", "Upgrades" }) Assert.Contains("[" + section + "]", text);
@@ -25,7 +20,7 @@ public class LoadTests : TestBase
         Assert.Equal(2.5f, Plugin.Scale.Value);
         Assert.Equal("Top", Plugin.Position.Value);
         Assert.True(Directory.Exists(Path.Combine(Paths.ConfigPath, "EnemyTracker", "icons")));
-        Assert.Contains("EnemyTracker 2.6.2 загружен", console.ToString());
+        Assert.Contains("EnemyTracker 2.6.2 загружен", Log.ToString());
 
         var host = Object.FindObjectsOfType<Overlay>().Single().gameObject;
         Assert.NotNull(host.GetComponent<SettingsMenu>());

@@ -15,16 +15,26 @@ using Xunit;
 public abstract class TestBase : IDisposable
 {
     protected readonly string Folder = Directory.CreateTempSubdirectory("enemytracker").FullName;
-    protected readonly StringWriter Output = new StringWriter();
+    protected readonly StringWriter Output = new StringWriter(), Log = new StringWriter();
+    readonly TextWriter console = Console.Out;
     protected Game Game;
 
     protected TestBase()
     {
         Host.Reset();
+        EnemyTracker.Gfx.Mobs.Clear();
         Paths.BepInExRootPath = Path.Combine(Folder, "BepInEx");
+        Console.SetOut(Log);
     }
 
     protected string ConfigFile => Path.Combine(Paths.ConfigPath, "renvomex.repo.enemytracker.cfg");
+
+    /// <summary>Settings saved in the config file before the plug-in loads.</summary>
+    protected void Saved(string text)
+    {
+        Directory.CreateDirectory(Paths.ConfigPath);
+        File.WriteAllText(ConfigFile, text);
+    }
 
     protected Game Start(params string[] commands)
     {
@@ -35,6 +45,7 @@ public abstract class TestBase : IDisposable
 
     protected void Run(params string[] commands)
     {
+        Game ??= new Game(Output);
         foreach (var c in commands) Game.Run(c);
     }
 
@@ -53,6 +64,7 @@ public abstract class TestBase : IDisposable
 
     public void Dispose()
     {
+        Console.SetOut(console);
         Host.Reset();
         Directory.Delete(Folder, true);
     }
