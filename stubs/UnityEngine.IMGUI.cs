@@ -92,13 +92,13 @@ namespace UnityEngine
 
         internal static void Reset() { Drawn.Clear(); PendingClick = PendingSlide = -1; ownSkin = null; }
 
-        /// <summary>Starts an OnGUI pass; only the drawing pass takes the host's pending click or slide.</summary>
-        internal static void Begin(Event e, bool draw)
+        /// <summary>Starts an OnGUI pass; the mouse pass takes the host's pending click or slide.</summary>
+        internal static void Begin(Event e, bool mouse)
         {
             Event.current = e;
             Drawn.Clear();
             click = slide = -1;
-            if (!draw) return;
+            if (!mouse) return;
             click = PendingClick; slide = PendingSlide;
             PendingClick = PendingSlide = -1;
         }

@@ -287,7 +287,8 @@ namespace UnityEngine
 
         /// <summary>
         /// Runs one frame of that length: Start before a component's first Update, then Update,
-        /// LateUpdate and OnGUI (once a pressed key as KeyDown, then to draw). The keys are down in this frame.
+        /// LateUpdate and OnGUI (once for each pressed key as KeyDown, once for the host's click
+        /// or slide, then once to draw). The keys are down in this frame.
         /// </summary>
         public static void Frame(float seconds, params KeyCode[] keys)
         {
@@ -300,14 +301,16 @@ namespace UnityEngine
                 if (Runs(b) && !b.started) { b.started = true; Call(b, "Start"); }
             Each("Update");
             Each("LateUpdate");
-            foreach (var k in keys)
-            {
-                GUI.Begin(new Event { type = EventType.KeyDown, keyCode = k }, false);
-                Each("OnGUI");
-            }
-            GUI.Begin(new Event { type = EventType.Repaint }, true);
-            Each("OnGUI");
+            foreach (var k in keys) OnGUI(new Event { type = EventType.KeyDown, keyCode = k }, false);
+            if (GUI.PendingClick >= 0 || GUI.PendingSlide >= 0) OnGUI(new Event { type = EventType.MouseUp }, true);
+            OnGUI(new Event { type = EventType.Repaint }, false);
             Pressed.Clear();
+        }
+
+        static void OnGUI(Event e, bool click)
+        {
+            GUI.Begin(e, click);
+            Each("OnGUI");
         }
 
         /// <summary>Lets that much time pass in frames of the given length.</summary>
