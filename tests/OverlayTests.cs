@@ -200,5 +200,13 @@ public class OverlayTests : TestBase
         Plugin.Scale.Value = 1.5f;
         Plugin.Opacity.Value = 0.5f;
         Assert.StartsWith("overlay: anchor (1, 0) at (80, 20), scale 1.5, alpha 0.5", Shown("wait 0.2"));
+
+        Plugin.MobScale.Value = 1.2f;
+        Plugin.TilesPerRow.Value = 3;
+        Run("enemy Tick", "enemy Bella", "enemy Elsa", "wait 0.2");
+        var root = Resources.FindObjectsOfTypeAll<Canvas>().Single().transform.GetChild(0);
+        var mobs = Enumerable.Range(0, root.childCount).Select(root.GetChild).Single(t => t.name == "Mobs");
+        Assert.Equal(1.2f, mobs.localScale.x);
+        Assert.Equal(new[] { 89f, 89f, 89f, 0f }, Enumerable.Range(0, 4).Select(i => ((RectTransform)mobs.GetChild(i)).anchoredPosition.y));
     }
 }
