@@ -18,8 +18,7 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = new Version(version); }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
     }
 
     /// <summary>The loader's folders; the host sets where the BepInEx folder lies (by default ./BepInEx).</summary>

@@ -22,7 +22,6 @@ namespace UnityEngine
         public virtual string name { get => ownName; set => ownName = value; }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => id;
-        public override string ToString() => name;
         public override bool Equals(object o) => ReferenceEquals(this, o);
         public override int GetHashCode() => id;
 
@@ -313,10 +312,10 @@ namespace UnityEngine
             Each("OnGUI");
         }
 
-        /// <summary>Lets that much time pass in frames of the given length.</summary>
-        public static void Wait(float seconds, float frame = 0.05f)
+        /// <summary>Lets that much time pass in frames of 0.05 s.</summary>
+        public static void Wait(float seconds)
         {
-            for (int n = (int)Math.Round(seconds / frame); n > 0; n--) Frame(frame);
+            for (int n = (int)Math.Round(seconds / 0.05f); n > 0; n--) Frame(0.05f);
         }
 
         /// <summary>A level load: every root object not kept by DontDestroyOnLoad is destroyed.</summary>

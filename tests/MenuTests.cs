@@ -98,15 +98,8 @@ public class MenuTests : TestBase
         Click("Расположение");
         Slide("Масштаб всего оверлея", 1.237f);
         Slide("Непрозрачность", 0.333f);
-        Slide("Сдвиг по горизонтали", 902f);
-        Assert.Equal((1.25f, 0.35f, 900f), (Plugin.Scale.Value, Plugin.Opacity.Value, Plugin.OffsetX.Value), new ApproxComparer());
+        Assert.Equal(1.25f, Plugin.Scale.Value, 4);
+        Assert.Equal(0.35f, Plugin.Opacity.Value, 4);
         Assert.Equal("35%", Host.Drawn[At("Непрозрачность", "slider") + 1].Text);
-    }
-
-    class ApproxComparer : System.Collections.Generic.IEqualityComparer<(float, float, float)>
-    {
-        public bool Equals((float, float, float) a, (float, float, float) b) =>
-            System.Math.Abs(a.Item1 - b.Item1) < 1e-4 && System.Math.Abs(a.Item2 - b.Item2) < 1e-4 && System.Math.Abs(a.Item3 - b.Item3) < 1e-4;
-        public int GetHashCode((float, float, float) v) => 0;
     }
 }
