@@ -143,11 +143,16 @@ namespace EnemyTracker
             try
             {
                 // User icons load after the embedded ones, so one with the same normalized name
-                // replaces the built-in picture. A missing or unreadable folder is skipped.
+                // replaces the built-in picture. A missing or unreadable folder is skipped; an
+                // unreadable file is logged and skipped alone.
                 foreach (var f in Directory.GetFiles(Plugin.IconDir, "*.png"))
                 {
-                    var tex = LoadPng(File.ReadAllBytes(f));
-                    if (tex != null) Mobs[MobDb.Norm(Path.GetFileNameWithoutExtension(f))] = ToSprite(tex, false);
+                    try
+                    {
+                        var tex = LoadPng(File.ReadAllBytes(f));
+                        if (tex != null) Mobs[MobDb.Norm(Path.GetFileNameWithoutExtension(f))] = ToSprite(tex, false);
+                    }
+                    catch (Exception ex) { Plugin.Log.LogWarning(f + ": " + ex.Message); }
                 }
             }
             catch { }
