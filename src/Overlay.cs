@@ -705,7 +705,7 @@ namespace EnemyTracker
 
             if (group != null) group.alpha = Mathf.Clamp(Plugin.Opacity.Value, 0.2f, 1f);
 
-            int playerLevel = upValues[2];
+            int myStrength = upValues[2];
             bool reveal = Plugin.RevealAll.Value;
             bool en = Plugin.Language.Value == "en";
             // плитки: засечённые мобы, либо все, если так настроено
@@ -739,17 +739,17 @@ namespace EnemyTracker
                 const float chipSize = 36f, chipGap = 6f, chipStep = 60f;
                 float chipsH = chipRows * chipSize + Mathf.Max(0, chipRows - 1) * chipGap;
 
-                bool showLeft = Plugin.ShowLevel.Value;
+                bool showLevel = Plugin.ShowLevel.Value;
                 bool showTimer = Plugin.ShowTimer.Value;
                 bool showMap = Plugin.ShowMapValue.Value && lootValue >= 0f;
                 bool showLoss = Plugin.ShowLoss.Value && lootValue >= 0f;
                 headerH = Mathf.Max(chipsH,
-                    showMap || showLoss ? 58f : ((showLeft || showTimer) ? 50f : 0f));
+                    showMap || showLoss ? 58f : ((showLevel || showTimer) ? 50f : 0f));
                 const float hh = 50f;
 
                 float x = 0f;
-                badgeBg.gameObject.SetActive(showLeft || showTimer);
-                if (showLeft || showTimer)
+                badgeBg.gameObject.SetActive(showLevel || showTimer);
+                if (showLevel || showTimer)
                 {
                     int lvl = 1;
                     try { lvl = SemiFunc.RunGetLevelsCompleted() + 1; } catch { }
@@ -764,28 +764,27 @@ namespace EnemyTracker
                     int ts = Mathf.FloorToInt(t);
                     timeText.text = string.Format("{0:00}:{1:00}", ts / 60, ts % 60);
 
-                    badgeText.gameObject.SetActive(showLeft);
+                    badgeText.gameObject.SetActive(showLevel);
                     timeText.gameObject.SetActive(showTimer);
-                    badgeSep.gameObject.SetActive(showLeft && showTimer);
+                    badgeSep.gameObject.SetActive(showLevel && showTimer);
 
-                    float left = showLeft ? badgeText.preferredWidth : 0f;
-                    float time = showTimer ? timeText.preferredWidth : 0f;
-                    float pad = 12f;
-                    float w = pad;
-                    if (showLeft)
+                    float levelW = showLevel ? badgeText.preferredWidth : 0f;
+                    float timeW = showTimer ? timeText.preferredWidth : 0f;
+                    float w = 12f;
+                    if (showLevel)
                     {
-                        UI.Place(badgeText.rectTransform, w, 0, left + 2f, hh);
-                        w += left + 12f;
+                        UI.Place(badgeText.rectTransform, w, 0, levelW + 2f, hh);
+                        w += levelW + 12f;
                     }
-                    if (showLeft && showTimer)
+                    if (showLevel && showTimer)
                     {
                         UI.Place(badgeSep.rectTransform, w, 9f, 2f, 32f);
                         w += 12f;
                     }
                     if (showTimer)
                     {
-                        UI.Place(timeText.rectTransform, w, 0, time + 4f, hh);
-                        w += time + 12f;
+                        UI.Place(timeText.rectTransform, w, 0, timeW + 4f, hh);
+                        w += timeW + 12f;
                     }
                     UI.Place(badgeBg.rectTransform, 0f, (headerH - hh) * 0.5f, w, hh);
                     x = w + 10f;
@@ -839,13 +838,13 @@ namespace EnemyTracker
                 float rw = inRow * tile - 11f;
                 float shift = (barW / mscale - rw) * (side / 2f);
                 tiles[i].Root.anchoredPosition = new Vector2(shift + col * tile, (rows - 1 - row) * (tile + 12f));
-                tiles[i].Set(shown[i], playerLevel, reveal);
+                tiles[i].Set(shown[i], myStrength, reveal);
             }
             tilesRow.anchoredPosition = Vector2.zero;   // рамки ровно по краям, без смещения
 
-            float shader = shown.Count > 0 && headerH > 0 ? 10f : 0f;
-            header.anchoredPosition = new Vector2((barW - chipRowsW) * (side / 2f), tiH * mscale + shader);
-            root.sizeDelta = new Vector2(barW, tiH * mscale + shader + headerH);
+            float gap = shown.Count > 0 && headerH > 0 ? 10f : 0f;
+            header.anchoredPosition = new Vector2((barW - chipRowsW) * (side / 2f), tiH * mscale + gap);
+            root.sizeDelta = new Vector2(barW, tiH * mscale + gap + headerH);
 
             Vector2 anchor = new Vector2(side / 2f, top ? 1f : 0f);
             root.anchorMin = root.anchorMax = anchor;
