@@ -56,7 +56,7 @@ namespace EnemyTracker
             "Health", "Stamina", "Strength", "Range", "Speed",
             "ExtraJump", "TumbleLaunch", "TumbleWings", "TumbleClimb", "CrouchRest",
             "MapPlayerCount", "DeathHeadBattery" };
-        readonly int[] upValues = new int[12];
+        readonly int[] upValues = new int[UpKeys.Length];
         static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
 
         // шапка: «УРОВЕНЬ N» и таймер, «КАРТА $» и «ПОТЕРЯ $», улучшения; ниже плитки мобов
@@ -736,7 +736,7 @@ namespace EnemyTracker
                 int perRow = Mathf.Max(1, Plugin.UpgradesPerRow.Value);
                 int chipRows = (visChips.Count + perRow - 1) / perRow;
                 int cols = chipRows > 0 ? (visChips.Count + chipRows - 1) / chipRows : 0;
-                const float chipSize = 36f, chipGap = 6f, chipStep = 60f;
+                const float chipSize = ChipView.H, chipGap = 6f, chipStep = 60f;
                 float chipsH = chipRows * chipSize + Mathf.Max(0, chipRows - 1) * chipGap;
 
                 bool showLevel = Plugin.ShowLevel.Value;
@@ -744,7 +744,7 @@ namespace EnemyTracker
                 bool showMap = Plugin.ShowMapValue.Value && lootValue >= 0f;
                 bool showLoss = Plugin.ShowLoss.Value && lootValue >= 0f;
                 headerH = Mathf.Max(chipsH,
-                    showMap || showLoss ? 58f : ((showLevel || showTimer) ? 50f : 0f));
+                    showMap || showLoss ? StatBox.H : ((showLevel || showTimer) ? 50f : 0f));
                 const float hh = 50f;
 
                 float x = 0f;
@@ -796,13 +796,13 @@ namespace EnemyTracker
                 {
                     mapBox.Label.text = en ? "MAP" : "КАРТА";
                     mapBox.Value.text = "$" + Mathf.RoundToInt(lootValue).ToString("N0", Inv);
-                    x += mapBox.Layout(x, (headerH - 58f) * 0.5f) + 10f;
+                    x += mapBox.Layout(x, (headerH - StatBox.H) * 0.5f) + 10f;
                 }
                 if (showLoss)
                 {
                     lossBox.Label.text = en ? "LOST" : "ПОТЕРЯ";
                     lossBox.Value.text = "$" + Mathf.RoundToInt(lossValue).ToString("N0", Inv);
-                    x += lossBox.Layout(x, (headerH - 58f) * 0.5f) + 10f;
+                    x += lossBox.Layout(x, (headerH - StatBox.H) * 0.5f) + 10f;
                 }
 
                 // ряд улучшений правее плашек
