@@ -55,7 +55,7 @@ namespace EnemyTracker
             Border.pixelsPerUnitMultiplier = 1.25f;
             UI.Stretch(Border.rectTransform, 0f);
 
-            Question = UI.Text("Q", Tile, TileView.PillW, Color.white, TextAlignmentOptions.Center);
+            Question = UI.Text("Q", Tile, 46f, Color.white, TextAlignmentOptions.Center);
             UI.Stretch(Question.rectTransform, 0f);
             Question.text = "?";
 
@@ -64,7 +64,7 @@ namespace EnemyTracker
             Timer.rectTransform.offsetMax = new Vector2(-2f, -6f);
 
             Pill = UI.Node("Pill", Root);
-            UI.Place(Pill, 10f, 0f, TileView.PillW, TileView.PillH);
+            UI.Place(Pill, 10f, 0f, PillW, PillH);
             PillBg = UI.Img("Bg", Pill, Gfx.Fill, new Color32(22, 28, 40, 245), true);
             PillBg.pixelsPerUnitMultiplier = 1.6f;
             UI.Stretch(PillBg.rectTransform, 0f);
@@ -72,10 +72,10 @@ namespace EnemyTracker
             PillIcon.preserveAspect = true;
             UI.Place(PillIcon.rectTransform, 4f, 3f, 16f, 16f);
             PillText = UI.Text("N", Pill, 17f, Color.white, TextAlignmentOptions.Center);
-            UI.Place(PillText.rectTransform, 19f, 0f, 24f, TileView.PillH);
+            UI.Place(PillText.rectTransform, 19f, 0f, 24f, PillH);
 
             CountText = UI.Text("Count", Root, 17f, Color.white, TextAlignmentOptions.Center);
-            UI.Place(CountText.rectTransform, TileView.PillW, 0f, 24f, TileView.PillH);
+            UI.Place(CountText.rectTransform, PillW, 0f, 24f, PillH);
         }
 
         public void Set(Track t, int myStrength, bool reveal)
@@ -96,7 +96,7 @@ namespace EnemyTracker
             // always show "?".
             Question.enabled = !known || mob == null;
             Question.text = known ? Initials(t.Name) : "?";
-            Question.fontSize = known ? 26f : TileView.PillW;
+            Question.fontSize = known ? 26f : 46f;
 
             // The countdown only appears for known tracks that are unspawned or killed.
             bool show = known && !alive;
@@ -128,7 +128,7 @@ namespace EnemyTracker
             // beside it.
             Pill.anchoredPosition = new Vector2(countOn && pillOn ? 0f : 10f, 0f);
             // The count follows the pill at PillW, or sits at 21 when the pill is hidden.
-            CountText.rectTransform.anchoredPosition = new Vector2(pillOn ? TileView.PillW : 21f, 0f);
+            CountText.rectTransform.anchoredPosition = new Vector2(pillOn ? PillW : 21f, 0f);
             // SetActive is only called when the state actually changes.
             if (Pill.gameObject.activeSelf != pillOn) Pill.gameObject.SetActive(pillOn);
             if (pillOn)
@@ -189,7 +189,7 @@ namespace EnemyTracker
         public ChipView(Transform parent, Sprite icon, Color c)
         {
             Root = UI.Node("Chip", parent);
-            Root.sizeDelta = new Vector2(ChipView.W, ChipView.H);
+            Root.sizeDelta = new Vector2(W, H);
 
             // The background is the accent colour at 22% brightness.
             Bg = UI.Img("Bg", Root, Gfx.Fill, new Color(c.r * 0.22f, c.g * 0.22f, c.b * 0.22f, 0.9f), true);
@@ -203,7 +203,7 @@ namespace EnemyTracker
             Icon.preserveAspect = true;
             UI.Place(Icon.rectTransform, 3f, 2f, 22f, 32f);
             Num = UI.Text("N", Root, 23f, Color.Lerp(c, Color.white, 0.15f), TextAlignmentOptions.Center);
-            UI.Place(Num.rectTransform, 24f, 0f, 28f, ChipView.H);
+            UI.Place(Num.rectTransform, 24f, 0f, 28f, H);
         }
     }
 
@@ -234,7 +234,7 @@ namespace EnemyTracker
             // The box is as wide as the wider of label and value, plus 22 of padding. The width is
             // returned so the caller can place the next box.
             float w = Mathf.Max(Label.preferredWidth, Value.preferredWidth) + 22f;
-            UI.Place(Root, x, y, w, StatBox.H);
+            UI.Place(Root, x, y, w, H);
             UI.Place(Label.rectTransform, 0f, 36f, w, 18f);
             UI.Place(Value.rectTransform, 0f, 3f, w, 36f);
             return w;
