@@ -520,7 +520,7 @@ namespace EnemyTracker
                 if (view.z > 0.2f && view.z < 30f && view.x > 0.02f && view.x < 0.98f && view.y > 0.02f && view.y < 0.98f)
                 {
                     Vector3 from = cam.transform.position;
-                    Vector3 dir = (pos - from);
+                    Vector3 dir = pos - from;
                     float dist = dir.magnitude;
                     RaycastHit hit;
                     if (!Physics.Raycast(from, dir / dist, out hit, dist - 0.3f, LosMask(), QueryTriggerInteraction.Ignore))
@@ -677,9 +677,8 @@ namespace EnemyTracker
             badgeSep = UI.Img("Sep", badgeBg.transform, null, new Color32(150, 96, 24, 170), false);
             timeText = UI.Text("Time", badgeBg.transform, 29, Color.white, TextAlignmentOptions.Center);
 
-            Color g1 = new Color32(12, 42, 26, 235), g2 = new Color32(40, 120, 70, 120);
-            Color gb1 = new Color32(150, 255, 120, 255), gb2 = new Color32(60, 200, 70, 255);
-            mapBox = new StatBox(header, g1, g2, gb1, gb2);
+            mapBox = new StatBox(header, new Color32(12, 42, 26, 235), new Color32(40, 120, 70, 120),
+                new Color32(150, 255, 120, 255), new Color32(60, 200, 70, 255));
             lossBox = new StatBox(header, new Color32(52, 12, 16, 235), new Color32(150, 40, 50, 120),
                 new Color32(255, 140, 140, 255), new Color32(235, 60, 70, 255));
 
