@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using BepInEx.Configuration;
 using UnityEngine;
 
 namespace EnemyTracker;
@@ -8,7 +10,7 @@ public class SettingsMenu : MonoBehaviour
     private bool open;
     private int tab;
     private Vector2 scroll;
-    private BepInEx.Configuration.ConfigEntry<BepInEx.Configuration.KeyboardShortcut>? rebinding;
+    private ConfigEntry<KeyboardShortcut>? rebinding;
     private bool dirty;
     private float saveTimer;
 
@@ -66,7 +68,7 @@ public class SettingsMenu : MonoBehaviour
                     InputManager.instance.DisableMovement(0.2f);
                     InputManager.instance.DisableAiming(0.2f);
                     // The empty exception list blocks every control, not just movement and aiming.
-                    InputManager.instance.DisableControlsExcept(0.2f, new System.Collections.Generic.List<InputKey>());
+                    InputManager.instance.DisableControlsExcept(0.2f, new List<InputKey>());
                 }
             }
             catch { }
@@ -174,7 +176,7 @@ public class SettingsMenu : MonoBehaviour
         {
             // The first installed name in this order wins. The dynamic size of 18 is a base, since
             // each style sets its own fontSize.
-            var installed = new System.Collections.Generic.HashSet<string>(Font.GetOSInstalledFontNames());
+            var installed = new HashSet<string>(Font.GetOSInstalledFontNames());
             string[] want = { "Segoe UI", "Arial", "Tahoma" };
             foreach (var w in want)
                 if (installed.Contains(w)) { font = Font.CreateDynamicFontFromOSFont(w, 18); break; }
@@ -290,7 +292,7 @@ public class SettingsMenu : MonoBehaviour
         {
             if (e.keyCode != KeyCode.Escape)
             {
-                rebinding.Value = new BepInEx.Configuration.KeyboardShortcut(e.keyCode);
+                rebinding.Value = new KeyboardShortcut(e.keyCode);
                 Changed();
             }
             rebinding = null;
@@ -482,7 +484,7 @@ public class SettingsMenu : MonoBehaviour
         GUILayout.Space(2);
     }
 
-    private void Toggle(BepInEx.Configuration.ConfigEntry<bool> e, string label, string? hint)
+    private void Toggle(ConfigEntry<bool> e, string label, string? hint)
     {
         GUILayout.BeginHorizontal(sRow);
         GUILayout.Label(label, sLabel, GUILayout.Height(30));
@@ -497,7 +499,7 @@ public class SettingsMenu : MonoBehaviour
     }
 
     // Переключатель апгрейда: иконка рядом с названием — сразу видно, какой это
-    private void ToggleIcon(BepInEx.Configuration.ConfigEntry<bool> e, string label, Sprite? icon)
+    private void ToggleIcon(ConfigEntry<bool> e, string label, Sprite? icon)
     {
         GUILayout.BeginHorizontal(sRow);
         // The slot is reserved even without an icon, so labels line up across rows.
@@ -527,7 +529,7 @@ public class SettingsMenu : MonoBehaviour
         GUILayout.EndHorizontal();
     }
 
-    private void Slider(BepInEx.Configuration.ConfigEntry<float> e, string label, float min, float max, float step, string fmt)
+    private void Slider(ConfigEntry<float> e, string label, float min, float max, float step, string fmt)
     {
         GUILayout.BeginHorizontal(sRow);
         GUILayout.Label(label, sLabel, GUILayout.Width(250), GUILayout.Height(30));
@@ -544,7 +546,7 @@ public class SettingsMenu : MonoBehaviour
         GUILayout.EndHorizontal();
     }
 
-    private void IntSlider(BepInEx.Configuration.ConfigEntry<int> e, string label, int min, int max)
+    private void IntSlider(ConfigEntry<int> e, string label, int min, int max)
     {
         GUILayout.BeginHorizontal(sRow);
         GUILayout.Label(label, sLabel, GUILayout.Width(250), GUILayout.Height(30));
@@ -554,11 +556,11 @@ public class SettingsMenu : MonoBehaviour
         GUILayout.EndHorizontal();
     }
 
-    private void Choice(BepInEx.Configuration.ConfigEntry<string> e, string label, string[] values, string[] names)
+    private void Choice(ConfigEntry<string> e, string label, string[] values, string[] names)
         => Choice(e, label, values, names, 0);
 
     // perRow: 0 — всё в одну строку
-    private void Choice(BepInEx.Configuration.ConfigEntry<string> e, string label, string[] values, string[] names, int perRow)
+    private void Choice(ConfigEntry<string> e, string label, string[] values, string[] names, int perRow)
     {
         GUILayout.BeginVertical(sRow);
         GUILayout.Label(label, sLabel, GUILayout.Height(28));
@@ -584,7 +586,7 @@ public class SettingsMenu : MonoBehaviour
         GUILayout.EndVertical();
     }
 
-    private void Key(BepInEx.Configuration.ConfigEntry<BepInEx.Configuration.KeyboardShortcut> e, string label)
+    private void Key(ConfigEntry<KeyboardShortcut> e, string label)
     {
         GUILayout.BeginHorizontal(sRow);
         GUILayout.Label(label, sLabel, GUILayout.Height(32));
@@ -600,21 +602,21 @@ public class SettingsMenu : MonoBehaviour
 
     // ------------------------------------------------------------ сброс
 
-    private static BepInEx.Configuration.ConfigEntryBase[] TabEntries(int t) => t switch
+    private static ConfigEntryBase[] TabEntries(int t) => t switch
     {
-        0 => new BepInEx.Configuration.ConfigEntryBase[] { Plugin.ToggleKey, Plugin.MenuKey, Plugin.Language, Plugin.HideWithMap, Plugin.RevealAll },
-        1 => new BepInEx.Configuration.ConfigEntryBase[] { Plugin.Position, Plugin.OffsetX, Plugin.OffsetY, Plugin.Scale, Plugin.Opacity },
-        2 => new BepInEx.Configuration.ConfigEntryBase[]
+        0 => new ConfigEntryBase[] { Plugin.ToggleKey, Plugin.MenuKey, Plugin.Language, Plugin.HideWithMap, Plugin.RevealAll },
+        1 => new ConfigEntryBase[] { Plugin.Position, Plugin.OffsetX, Plugin.OffsetY, Plugin.Scale, Plugin.Opacity },
+        2 => new ConfigEntryBase[]
         {
             Plugin.ShowHeader, Plugin.ShowLevel, Plugin.ShowTimer, Plugin.ShowMapValue, Plugin.ShowLoss,
             Plugin.ShowUpgrades, Plugin.HideUnusedUpgrades, Plugin.UpgradesPerRow,
         },
-        3 => new BepInEx.Configuration.ConfigEntryBase[]
+        3 => new ConfigEntryBase[]
         {
             Plugin.ShowMobs, Plugin.ShowUndiscovered, Plugin.GroupDuplicates, Plugin.ShowCount, Plugin.MobScale,
             Plugin.TilesPerRow, Plugin.ShowStrength, Plugin.ShowRespawnTimer, Plugin.ShowClock, Plugin.ShowGlow,
         },
-        _ => new System.Collections.Generic.List<BepInEx.Configuration.ConfigEntryBase>(Plugin.UpgradeOn.Values).ToArray(),
+        _ => new List<ConfigEntryBase>(Plugin.UpgradeOn.Values).ToArray(),
     };
 
     private void ResetTab()
